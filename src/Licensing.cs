@@ -11,7 +11,7 @@ namespace FaceReady;
 /// device keeps the camera but loses the effects.
 internal static class Licensing
 {
-    const string Base = "https://accounts.example";
+    static string Base => Environment.GetEnvironmentVariable("ACCOUNTS_URL") ?? "https://accounts.example";
     const string RegApp = @"Software\Ixravo\FaceReady"; // HKCU
     const int TrialDays = 7;
 
