@@ -23,8 +23,9 @@ internal static class Program
         using (var nt = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
             int.TryParse(nt?.GetValue("CurrentBuildNumber")?.ToString(), out build);
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FaceReady");
+        var resultFile = Path.Combine(folder, "camera-setup.json");
         bool Flag() => File.Exists(Path.Combine(folder, "camera-ok"));
-        string? Result() => File.Exists(Path.Combine(folder, "camera-setup.json")) ? File.ReadAllText(Path.Combine(folder, "camera-setup.json")) : null;
+        string? Result() => File.Exists(resultFile) ? File.ReadAllText(resultFile) : null;
         Licensing.CameraStateProvider = () => EngineDiagnostics.CameraStateFor(build, Flag(), Result());
         Licensing.CameraDetailProvider = () => EngineDiagnostics.CameraFailDetailFor(build, Flag(), Result());
         Licensing.CameraArchProvider = () => EngineDiagnostics.CameraFailArchFrom(Flag(), Result());
